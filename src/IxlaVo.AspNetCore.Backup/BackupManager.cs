@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using IxlaVo.AspNetCore.Interfaces;
 using IxlaVo.AspNetCore.Services.Backup;
 using Microsoft.AspNetCore.Hosting;
@@ -71,17 +72,17 @@ namespace IxlaVo.AspNetCore.Services.Backup
       switch (_mode)
       {
         case OpMode.Backup:
-          DoBackup();
+          DoBackup().Wait();
           break;
         case OpMode.Restore:
-          DoRestore();
+          DoRestore().Wait();
           break;
       }
 
       StopAsync(new CancellationToken());
     }
 
-    private async void DoBackup()
+    private async Task DoBackup()
     {
       // connect source and target
       var connected = await _remote.TryConnect();
@@ -130,7 +131,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
       await _remote.Disconnect();
     }
 
-    private async void DoRestore()
+    private async Task DoRestore()
     {
       // connect source and target
       var connected = await _remote.TryConnect();

@@ -1,0 +1,7 @@
+namespace IxlaVo.AspNetCore.Configurations
+{
+  public class MySqlSettings
+  {
+    public string ConnectionString { get; set; }
+  }
+}
