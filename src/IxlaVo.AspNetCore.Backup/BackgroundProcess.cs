@@ -1,10 +1,19 @@
+using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
 
 namespace IxlaVo.AspNetCore.Services
 {
   public abstract class BackgroundProcess
   {
+    private readonly ILogger _logger;
+
+    protected BackgroundProcess(ILogger logger)
+    {
+      _logger = logger;
+    }
+
     public bool InProgress { get; private set; }
 
     public Task StartAsync(CancellationToken cancellationToken)
@@ -15,6 +24,10 @@ namespace IxlaVo.AspNetCore.Services
         try
         {
           Execute();
+        }
+        catch (Exception e)
+        {
+          _logger.LogError(e, "Run failed");
         }
         finally
         {

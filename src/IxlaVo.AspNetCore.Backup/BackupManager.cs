@@ -27,6 +27,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
 
     private DirectoryInfo _sourcedir;
     public BackupManager(IWebHostEnvironment env, ILogger<BackupManager> logger, IRemoteFileManager remote)
+      : base(logger)
     {
       _env = env;
       _logger = logger;
@@ -63,6 +64,8 @@ namespace IxlaVo.AspNetCore.Services.Backup
     public override void Execute()
     {
       _sourcedir = new DirectoryInfo(Path.Combine(_env.WebRootPath, _directory));
+      // a restore brings back a folder that was lost locally
+      if (_mode == OpMode.Restore) _sourcedir.Create();
       if (!_sourcedir.Exists)
       {
         _logger.LogWarning($"Path {_sourcedir.FullName} not found");
@@ -87,48 +90,53 @@ namespace IxlaVo.AspNetCore.Services.Backup
       // connect source and target
       var connected = await _remote.TryConnect();
       if (!connected) return;
-      // get list of folders
-      IEnumerable<string> tfolders = await _remote.GetFoldersAsync(_directory);
-      // get list of files
-      IEnumerable<string> tfiles = new List<string>();
-      tfiles = await _remote.GetFilesAsync(_directory);
+      try
+      {
+        // get list of folders
+        IEnumerable<string> tfolders = await _remote.GetFoldersAsync(_directory);
+        // get list of files
+        IEnumerable<string> tfiles = new List<string>();
+        tfiles = await _remote.GetFilesAsync(_directory);
 
-      // get list of files to upload
-      var filesToUpload = from l in _sourcedir.EnumerateFiles()
-                          join r in tfiles on l.Name equals r into grp
-                          from g in grp.DefaultIfEmpty()
-                          select new { file = l, exists = g != null } into x
-                          where !x.exists
-                          select x;
-      foreach (var flElement in filesToUpload)
-      {
-        _logger.LogDebug("Uploading file " + flElement.file.Name + "...");
-        var success = await _remote.UploadFileAsync(_directory, flElement.file.Name);
-        if (!success)
-          _logger.LogError("Can't upload file " + flElement.file.Name);
-        else 
-          _logger.LogDebug("Success upload of file " + flElement.file.Name);
-      }
-      
-      if (_delete)
-      {
-        // get list of files to delete
-        var filesToDelete = from r in await _remote.GetFilesAsync(_directory)
-                            join l in _sourcedir.EnumerateFiles() on r equals l.Name into grp
+        // get list of files to upload
+        var filesToUpload = from l in _sourcedir.EnumerateFiles()
+                            join r in tfiles on l.Name equals r into grp
                             from g in grp.DefaultIfEmpty()
-                            select new { file = r, delete = g == null } into x
-                            where x.delete
+                            select new { file = l, exists = g != null } into x
+                            where !x.exists
                             select x;
-        foreach (var flElement in filesToDelete)
+        foreach (var flElement in filesToUpload)
         {
-          _logger.LogWarning("Deleting remote file " + flElement.file + "...");
-          var success = await _remote.DeleteFileAsync(_directory, flElement.file);
-          if (!success) _logger.LogError("Can't delete remote file " + flElement.file);
-          else _logger.LogWarning("Success deleted remote file " + flElement.file);
+          _logger.LogDebug("Uploading file " + flElement.file.Name + "...");
+          var success = await _remote.UploadFileAsync(_directory, flElement.file.Name);
+          if (!success)
+            _logger.LogError("Can't upload file " + flElement.file.Name);
+          else 
+            _logger.LogDebug("Success upload of file " + flElement.file.Name);
+        }
+      
+        if (_delete)
+        {
+          // get list of files to delete
+          var filesToDelete = from r in await _remote.GetFilesAsync(_directory)
+                              join l in _sourcedir.EnumerateFiles() on r equals l.Name into grp
+                              from g in grp.DefaultIfEmpty()
+                              select new { file = r, delete = g == null } into x
+                              where x.delete
+                              select x;
+          foreach (var flElement in filesToDelete)
+          {
+            _logger.LogWarning("Deleting remote file " + flElement.file + "...");
+            var success = await _remote.DeleteFileAsync(_directory, flElement.file);
+            if (!success) _logger.LogError("Can't delete remote file " + flElement.file);
+            else _logger.LogWarning("Success deleted remote file " + flElement.file);
+          }
         }
       }
-
-      await _remote.Disconnect();
+      finally
+      {
+        await _remote.Disconnect();
+      }
     }
 
     private async Task DoRestore()
@@ -137,51 +145,56 @@ namespace IxlaVo.AspNetCore.Services.Backup
       var connected = await _remote.TryConnect();
       if (!connected) return;
 
-      // get list of files to download
-      var filesToDownload = from r in await _remote.GetFilesAsync(_directory)
-                            join l in _sourcedir.EnumerateFiles() on r equals l.Name into grp
-                            from g in grp.DefaultIfEmpty()
-                            select new { file = r, exists = g != null } into x
-                            where !x.exists
-                            select x;
-      foreach (var flElement in filesToDownload)
+      try
       {
-        _logger.LogDebug("Downloading file " + flElement.file + "...");
-        var success = await _remote.DownloadFileAsync(_directory, flElement.file);
-        if (!success)
-          _logger.LogError("Can't download file " + flElement.file);
-        else
-          _logger.LogDebug("Success download of file " + flElement.file);
-          
-      }
-      
-      if (_delete)
-      {
-        // get list of local files to delete
-        IEnumerable<string> dmmy = new List<string>();
-        dmmy = await _remote.GetFilesAsync(_directory);
-        var filesToDelete = from l in _sourcedir.EnumerateFiles()
-                            join r in dmmy on l.Name equals r into grp
-                            from g in grp.DefaultIfEmpty()
-                            select new { file = l, delete = g == null } into x
-                            where x.delete
-                            select x;
-        foreach (var flElement in filesToDelete)
+        // get list of files to download
+        var filesToDownload = from r in await _remote.GetFilesAsync(_directory)
+                              join l in _sourcedir.EnumerateFiles() on r equals l.Name into grp
+                              from g in grp.DefaultIfEmpty()
+                              select new { file = r, exists = g != null } into x
+                              where !x.exists
+                              select x;
+        foreach (var flElement in filesToDownload)
         {
-          _logger.LogWarning("Deleting local file " + flElement.file.Name + "...");
-          try
+          _logger.LogDebug("Downloading file " + flElement.file + "...");
+          var success = await _remote.DownloadFileAsync(_directory, flElement.file);
+          if (!success)
+            _logger.LogError("Can't download file " + flElement.file);
+          else
+            _logger.LogDebug("Success download of file " + flElement.file);
+          
+        }
+      
+        if (_delete)
+        {
+          // get list of local files to delete
+          IEnumerable<string> dmmy = new List<string>();
+          dmmy = await _remote.GetFilesAsync(_directory);
+          var filesToDelete = from l in _sourcedir.EnumerateFiles()
+                              join r in dmmy on l.Name equals r into grp
+                              from g in grp.DefaultIfEmpty()
+                              select new { file = l, delete = g == null } into x
+                              where x.delete
+                              select x;
+          foreach (var flElement in filesToDelete)
           {
-            flElement.file.Delete();
-            _logger.LogWarning("Success deleted local file " + flElement.file.Name);
-          }
-          catch (Exception e)
-          {
-            _logger.LogError("Can't delete local file " + flElement.file.Name + ": " + e.Message);
+            _logger.LogWarning("Deleting local file " + flElement.file.Name + "...");
+            try
+            {
+              flElement.file.Delete();
+              _logger.LogWarning("Success deleted local file " + flElement.file.Name);
+            }
+            catch (Exception e)
+            {
+              _logger.LogError("Can't delete local file " + flElement.file.Name + ": " + e.Message);
+            }
           }
         }
       }
-      
+      finally
+      {
         await _remote.Disconnect();
+      }
     }
 
     private enum OpMode

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -10,6 +11,7 @@ using IxlaVo.AspNetCore.Services.KeyValue;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using MySqlConnector;
 using Xunit;
@@ -23,6 +25,7 @@ namespace IxlaVo.AspNetCore.Backup.Tests
     private readonly DirectoryInfo _temp = Directory.CreateTempSubdirectory();
     private readonly DirectoryInfo _local;
     private readonly DirectoryInfo _remote;
+    private readonly ErrorLog _errors = new ErrorLog();
     private WebApplication _app;
 
     public BackupTests()
@@ -62,6 +65,7 @@ namespace IxlaVo.AspNetCore.Backup.Tests
       builder.Services.Configure<MySqlSettings>(o => o.ConnectionString = ConnectionString);
       builder.Services.AddMemoryCache();
       builder.Services.AddBackupService();
+      builder.Logging.AddProvider(_errors);
       _app = builder.Build();
       return _app.Services.GetRequiredService<IBackup>();
     }
@@ -130,6 +134,28 @@ namespace IxlaVo.AspNetCore.Backup.Tests
     }
 
     [Fact]
+    public void Restore_BringsBackALostFolder()
+    {
+      Write(_remote, "a.txt");
+      _local.Delete(true);
+      Run(b => b.Restore("docs", false, false), NewBackup());
+      Assert.Equal(new[] { "a.txt" }, Names(_local));
+    }
+
+    [Fact]
+    public void FailedUpload_IsLogged_AndTheNextRunConnectsAgain()
+    {
+      StoreSeafile(new Uri(_temp.FullName).AbsoluteUri); // a server without the library "lib"
+      Write(_local, "a.txt");
+      var backup = NewBackup();
+      Run(b => b.Backup("docs", false, false), backup);
+      Assert.NotEmpty(_errors.Messages);
+      Directory.CreateDirectory(Path.Combine(_temp.FullName, "lib"));
+      Run(b => b.Backup("docs", false, false), backup);
+      Assert.True(File.Exists(Path.Combine(_temp.FullName, "lib", "docs", "a.txt")));
+    }
+
+    [Fact]
     public void KeyValueRepo_ReturnsStoredJsonAsType_AndNothingForUnknownKey()
     {
       var repo = new KeyValueRepo(Options.Create(new MySqlSettings { ConnectionString = ConnectionString }),
@@ -154,6 +180,37 @@ namespace IxlaVo.AspNetCore.Backup.Tests
       Run(b => b.Backup(folder, false, true), NewBackup());
       Assert.Equal(new[] { "a.txt" }, Names(_local));
       Assert.Equal(new[] { "r.txt" }, Names(_remote));
+    }
+
+    // keeps the errors that the library logs
+    private class ErrorLog : ILoggerProvider, ILogger
+    {
+      public readonly List<string> Messages = new List<string>();
+
+      public ILogger CreateLogger(string categoryName)
+      {
+        return this;
+      }
+
+      public IDisposable BeginScope<TState>(TState state)
+      {
+        return null;
+      }
+
+      public bool IsEnabled(LogLevel logLevel)
+      {
+        return logLevel >= LogLevel.Error;
+      }
+
+      public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception,
+        Func<TState, Exception, string> formatter)
+      {
+        if (IsEnabled(logLevel)) lock (Messages) Messages.Add(formatter(state, exception));
+      }
+
+      public void Dispose()
+      {
+      }
     }
   }
 }
