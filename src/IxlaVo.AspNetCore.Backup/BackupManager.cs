@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using IxlaVo.AspNetCore.Interfaces;
-using IxlaVo.AspNetCore.Services.Backup;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -95,8 +94,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
         // get list of folders
         IEnumerable<string> tfolders = await _remote.GetFoldersAsync(_directory);
         // get list of files
-        IEnumerable<string> tfiles = new List<string>();
-        tfiles = await _remote.GetFilesAsync(_directory);
+        IEnumerable<string> tfiles = await _remote.GetFilesAsync(_directory);
 
         // get list of files to upload
         var filesToUpload = from l in _sourcedir.EnumerateFiles()
@@ -168,10 +166,9 @@ namespace IxlaVo.AspNetCore.Services.Backup
         if (_delete)
         {
           // get list of local files to delete
-          IEnumerable<string> dmmy = new List<string>();
-          dmmy = await _remote.GetFilesAsync(_directory);
+          IEnumerable<string> tfiles = await _remote.GetFilesAsync(_directory);
           var filesToDelete = from l in _sourcedir.EnumerateFiles()
-                              join r in dmmy on l.Name equals r into grp
+                              join r in tfiles on l.Name equals r into grp
                               from g in grp.DefaultIfEmpty()
                               select new { file = l, delete = g == null } into x
                               where x.delete
