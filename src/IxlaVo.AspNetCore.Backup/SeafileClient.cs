@@ -25,7 +25,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
     private readonly IKeyValueRepo _keys;
     private readonly IWebHostEnvironment _env;
     private readonly ILogger Logger;
-    private SeafSession? _seafSession;
+    private SeafSession _seafSession;
     private readonly IOptions<MySqlSettings> _mysql;
     private readonly IMemoryCache _cache;
 
@@ -44,9 +44,9 @@ namespace IxlaVo.AspNetCore.Services.Backup
     private string TargetSeafileDir(string path)
     {
       var dir = new StringBuilder();
-      var tmp = path.Split('/').Where(x => !string.IsNullOrEmpty(x)).ToArray();
-      for (var f = 0; f < tmp.Length - 1; f++)
-        dir.AppendFormat("/{0}", tmp.ElementAt(f));
+      var segments = path.Split('/').Where(x => !string.IsNullOrEmpty(x)).ToArray();
+      for (var f = 0; f < segments.Length - 1; f++)
+        dir.AppendFormat("/{0}", segments[f]);
       return dir.ToString();
     }
 
@@ -122,8 +122,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
       {
         var uri = new Uri(_seafile.Url, UriKind.Absolute);
         var passwd = _seafile.Password.ToCharArray();
-        var result = await SeafSession.Establish(uri, _seafile.Login, passwd);
-        return result;
+        return await SeafSession.Establish(uri, _seafile.Login, passwd);
       }
       catch (Exception e)
       {
